@@ -137,6 +137,9 @@ namespace LicenseSystem.Core
             catch { return null; }
         }
 
+        // A setting, so a test can point the probe at this machine instead of the internet.
+        internal static string ProbeUrl = "https://www.google.com/generate_204";
+
         /// <summary>
         /// Quick reachability check before concluding a server-down scenario.
         /// </summary>
@@ -149,7 +152,7 @@ namespace LicenseSystem.Core
                 using var probe = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
                 // Any response at all counts as connected; only an exception (DNS failure,
                 // timeout, refused connection) means offline.
-                using var response = await probe.GetAsync("https://www.google.com/generate_204").ConfigureAwait(false);
+                using var response = await probe.GetAsync(ProbeUrl).ConfigureAwait(false);
                 return true;
             }
             catch

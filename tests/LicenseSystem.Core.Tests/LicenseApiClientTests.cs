@@ -55,5 +55,24 @@ namespace LicenseSystem.Core.Tests
 
             Assert.Null(await client.ValidateAsync(new { license_key = "KEY-1234" }));
         }
+
+        // Any reply from the probe address means the network is up, so the server is to blame;
+        // no reply at all means no internet. One test, since ProbeUrl is static state.
+        [Fact]
+        public async Task ConnectionErrorMessageTellsServerDownFromNoInternet()
+        {
+            string defaultProbe = LicenseApiClient.ProbeUrl;
+            try
+            {
+                LicenseApiClient.ProbeUrl = ServerAddress;
+                Assert.Equal("The server is currently under maintenance. Please try again later.",
+                    LicenseApiClient.GetConnectionErrorMessage());
+
+                LicenseApiClient.ProbeUrl = "http://127.0.0.1:5057/";   // nothing listens here
+                Assert.Equal("No internet connection. Please check your network and try again.",
+                    await LicenseApiClient.GetConnectionErrorMessageAsync());
+            }
+            finally { LicenseApiClient.ProbeUrl = defaultProbe; }
+        }
     }
 }
