@@ -13,6 +13,7 @@ namespace LicenseSystem.Core.Example
     {
         private static async Task Main(string[] args)
         {
+            // The locals' names become the request's JSON keys.
             string license_key = args[1], email = args[2], hwid = Environment.MachineName;
             using var client = new LicenseApiClient(args[0]);
 
